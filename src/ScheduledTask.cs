@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Installer.InstallTools;
 
 namespace Installer.InstallTools
@@ -56,7 +58,7 @@ namespace Installer.InstallTools
             const string month = "*";
             // The time is always formatted as 24-hour HH:mm:ss. For example, 14:05 becomes
             // "14:05:00".
-            var startTime = startDate.ToString("HH:mm:ss");
+            var startTime = startDate.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             const string idleTimeInMinutes = "0";
 
             return CreateSchedule(
@@ -155,6 +157,7 @@ namespace Installer.InstallTools
                             taskUsernamePassword));
 
                     process.Start();
+                    result = true;
 
                     //sync/async execution parameter check
                     if (!asyncExecution)
@@ -162,7 +165,8 @@ namespace Installer.InstallTools
                         var stdOut = process.StandardOutput;
                         stdOut.ReadLine();
                         stdOut.Close();
-                        result = true;
+                        process.WaitForExit();
+                        result = process.ExitCode == 0;
                     }
 
                 }
@@ -437,12 +441,13 @@ namespace Installer.InstallTools
                     process.Start();
 
                     // Reading one line makes the delete wait for schtasks to respond before
-                    // CreateSchedule runs its create command. The method returns true without
-                    // checking whether the task existed or was deleted.
+                    // CreateSchedule runs its create command. The method returns false when
+                    // schtasks fails, e.g. when no task of that name exists.
                     var stdOut = process.StandardOutput;
                     stdOut.ReadLine();//clear log output
                     stdOut.Close();
-                    result = true;
+                    process.WaitForExit();
+                    result = process.ExitCode == 0;
                 }
                 catch (Exception ex)
                 {
@@ -475,11 +480,12 @@ namespace Installer.InstallTools
                     process.Start();
 
                     // Reading one line waits for schtasks to respond. The return value reflects
-                    // only that the process ran, not whether the task was found and disabled.
+                    // whether schtasks succeeded, so it is false when the task was not found.
                     var stdOut = process.StandardOutput;
                     stdOut.ReadLine();//clear log output
                     stdOut.Close();
-                    result = true;
+                    process.WaitForExit();
+                    result = process.ExitCode == 0;
                 }
                 catch (Exception ex)
                 {
@@ -560,12 +566,13 @@ namespace Installer.InstallTools
         }
 
         /// <summary>
-        /// Only double quotes are escaped, each becoming \". Backslashes already in the value are
-        /// left unchanged. A null input throws NullReferenceException.
+        /// Double quotes are escaped, each becoming \". Backslashes before a quote or at the end,
+        /// where the closing quote follows, are doubled; others are left unchanged. A null input
+        /// throws NullReferenceException.
         /// </summary>
         static string EscapeDoubleQuotes(string stringToEscape)
         {
-            return stringToEscape.Replace("\"", "\\\"");
+            return Regex.Replace(stringToEscape, @"(\\*)(""|\z)", "$1$1$2").Replace("\"", "\\\"");
         }
 
         /// <summary>

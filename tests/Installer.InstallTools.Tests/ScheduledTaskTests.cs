@@ -161,6 +161,7 @@ namespace Installer.InstallTools.Tests
             Assert.True(scheduledTask.DeleteScheduledTask("Old"));
 
             Assert.Empty(TasksNamed("Old"));
+            Assert.False(scheduledTask.DeleteScheduledTask("Old"));
         }
 
         [Fact]
@@ -172,6 +173,7 @@ namespace Installer.InstallTools.Tests
 
             Assert.Equal("Disabled", Task("Report")[0]);
             Assert.Contains("Command to disable scheduled task: /change /tn Report  /disable", ReadSetupLog());
+            Assert.False(scheduledTask.DisableScheduledTask("Missing"));
         }
 
         [Fact]
@@ -205,6 +207,7 @@ namespace Installer.InstallTools.Tests
             Assert.Throws<FormatException>(() => scheduledTask.CreateMonthlyTask("Bad", "bad.exe", "15", "02:00", "not a date", "System", "", false));
 
             Assert.False(scheduledTask.CreateDailyTask("Bad", "bad.exe", "02:00", "", null, "", false));
+            Assert.False(scheduledTask.CreateScheduleWithMinimumArguments("Bad", "bad.exe", TaskFrequency.None, false));
         }
 
         [Fact]
@@ -220,7 +223,7 @@ namespace Installer.InstallTools.Tests
         [Fact]
         public void AsyncCreateStillCreatesTheTask()
         {
-            scheduledTask.CreateDailyTask("Background", "background.exe", "02:00", "", "System", "", true);
+            Assert.True(scheduledTask.CreateDailyTask("Background", "background.exe", "02:00", "", "System", "", true));
 
             var deadline = DateTime.Now.AddSeconds(5);
             while (!File.Exists(TasksFile) && DateTime.Now < deadline)
