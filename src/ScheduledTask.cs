@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using Installer.InstallTools;
 
 namespace Installer.InstallTools
 {
@@ -54,21 +53,19 @@ namespace Installer.InstallTools
             //to run to the start date's day of the week; if it's monthly, to its day of the month.
             var dayToRun = frequency == TaskFrequency.Weekly ?
                 startDate.DayOfWeek.ToString().Substring(0, 3).ToUpperInvariant() :
-                frequency == TaskFrequency.Monthly ? startDate.Day.ToString() : "1";
-            const string month = "*";
+                frequency == TaskFrequency.Monthly ? startDate.Day.ToString() : SchtasksDefaultValues.DayToRunTask;
             // The time is always formatted as 24-hour HH:mm:ss. For example, 14:05 becomes
             // "14:05:00".
             var startTime = startDate.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-            const string idleTimeInMinutes = "0";
 
             return CreateSchedule(
                 taskName,
                 commandToRun,
                 frequency,
-                howOftenToRunTask: "1",
+                howOftenToRunTask: SchtasksDefaultValues.HowOftenToRunTask,
                 dayToRun: dayToRun,
-                month: month,
-                idleTimeInMinutes: idleTimeInMinutes,
+                month: SchtasksDefaultValues.Month,
+                idleTimeInMinutes: SchtasksDefaultValues.IdleTimeInMinutes,
                 startTime: startTime,
                 startDate: startDate,
                 endDate: endDate,
@@ -357,8 +354,6 @@ namespace Installer.InstallTools
         /// <param name="asyncExecution"></param>
         public bool CreateWeeklyTask(string taskName, string commandToRun, string dayOfWeekToRun, string timeToRun, string endDate, string taskUser, string taskUserPassword, bool asyncExecution)
         {
-            var day = dayOfWeekToRun;
-            var time = timeToRun;
             var startDate = default(DateTime?);
             var endDateValue = (string.IsNullOrEmpty(endDate))
                     ? DateTime.MaxValue
@@ -369,8 +364,8 @@ namespace Installer.InstallTools
                     taskName,
                     commandToRun,
                     TaskFrequency.Weekly,
-                    dayToRun: day,
-                    startTime: time,
+                    dayToRun: dayOfWeekToRun,
+                    startTime: timeToRun,
                     startDate: startDate,
                     endDate: endDateValue,
                     usernameToRunTask: taskUser,
@@ -392,11 +387,6 @@ namespace Installer.InstallTools
         /// <param name="monthToRun">the month to run the task (if unspecified, task is to run every month, i.e. value is starred (*))</param>
         public bool CreateMonthlyTask(string taskName, string commandToRun, string dayOfMonthToRun, string timeToRun, string endDate, string taskUser, string taskUserPassword, bool asyncExecution, string monthToRun = SchtasksDefaultValues.Month)
         {
-            // "1" equals the default modifier, so no /mo argument is sent.
-            var howOften = "1";
-            var dayOfMonth = dayOfMonthToRun;
-            var month = monthToRun;
-            var time = timeToRun;
             var startDate = default(DateTime?);
             var endDateValue = (string.IsNullOrEmpty(endDate))
                     ? DateTime.MaxValue
@@ -406,12 +396,13 @@ namespace Installer.InstallTools
                     taskName,
                     commandToRun,
                     TaskFrequency.Monthly,
-                    howOftenToRunTask: howOften,
-                    dayToRun: dayOfMonth,
-                    startTime: time,
+                    // The default modifier sends no /mo argument.
+                    howOftenToRunTask: SchtasksDefaultValues.HowOftenToRunTask,
+                    dayToRun: dayOfMonthToRun,
+                    startTime: timeToRun,
                     startDate: startDate,
                     endDate: endDateValue,
-                    month: month,
+                    month: monthToRun,
                     usernameToRunTask: taskUser,
                     taskUsernamePassword: taskUserPassword,
                     asyncExecution: asyncExecution);
