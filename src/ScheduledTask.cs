@@ -32,8 +32,8 @@ namespace Installer.InstallTools
         /// <param name="taskName"></param>
         /// <param name="commandToRun"></param>
         /// <param name="frequency"></param>
-        /// <param name="startDateTime"></param>
-        /// <param name="endDateTime"></param>
+        /// <param name="startDate"></param>
+        /// <param name="endDate"></param>
         /// <param name="userToRunTask"></param>
         /// <param name="userPassword"></param>
         /// <param name="asyncExecution"></param>
