@@ -167,7 +167,7 @@ namespace Installer.InstallTools
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     result = false;
                 }
@@ -440,7 +440,7 @@ namespace Installer.InstallTools
                     process.WaitForExit();
                     result = process.ExitCode == 0;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     result = false;
                 }
@@ -478,7 +478,7 @@ namespace Installer.InstallTools
                     process.WaitForExit();
                     result = process.ExitCode == 0;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     result = false;
                 }
